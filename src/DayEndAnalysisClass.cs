@@ -8,7 +8,7 @@ using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Drawing.Printing;
 using System.Globalization;
-using static Structs;
+using Structs;
 using static Zapper.Utils;
 using JsonConverters;
 using TCP;
