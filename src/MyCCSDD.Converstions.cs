@@ -452,7 +452,7 @@ namespace BelraBex
 
                             using (var dr = cmd.ExecuteReader())
                             {
-                                if (dr.HasRows)
+                                // The guest rows are read whether or not any account row came back.
                                 {
                                     Structs.DebtorsBasedOnTransactionsItem Record;
 

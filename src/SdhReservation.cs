@@ -363,12 +363,12 @@ namespace BelraBex
         {
             switch (pResStatusID)
             {
-                // Both Blocked and Confirmed show as Provisional, and Waiting shows as Blocked.
+                // Blocked shows as Provisional, and Waiting shows as Blocked.
                 case (int) ReservationStatus.Blocked:
                     return ReservationStatusConsts.Provisional.ToString();
 
                 case (int) ReservationStatus.Confirmed:
-                    return ReservationStatusConsts.Provisional.ToString();
+                    return ReservationStatusConsts.Confirmed.ToString();
 
                 case (int)ReservationStatus.InHouse:
                     return "In House";
@@ -506,8 +506,8 @@ namespace BelraBex
         /// <returns>The ID of the group reservation or -1</returns>
         public static int IsGroupBooking(int pResID)
         {
-            // Returns -1 when the group column is NULL, but 0 when the reservation does not exist.
-            int pGroupResID = 0;
+            // Returns -1 when the group column is NULL or the reservation does not exist.
+            int pGroupResID = -1;
             string lSQLStr = string.Empty;
             SqlDataReader lReader;
             SqlConnection lConn = Utils.newConnection();
@@ -841,9 +841,9 @@ namespace BelraBex
         {
             pRateNameID = -1;
             pCustomRateID = -1;
-            // Stays true when no row is found, and also stays true for venue lookups because their
-            // query has no type column.
-            pIsComplimentary = true;
+            // Stays false when no row is found, and also for venue lookups because their query has
+            // no type column.
+            pIsComplimentary = false;
 
             string sql;
             SqlConnection lConn = Utils.newConnection();
