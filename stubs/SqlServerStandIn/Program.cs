@@ -10,14 +10,10 @@ static class Program
     public static string PgConn = Environment.GetEnvironmentVariable("STANDIN_PG")
         ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=standin;Database=belrabex";
 
-    // Objects the translated SQL relies on: stored procedures, DATEDIFF, GETDATE and string "+".
+    // Objects the translated SQL relies on: stored procedures, DATEDIFF(dd, ..) and string "+".
     const string Setup = @"
 CREATE TABLE IF NOT EXISTS standin_procs (name text PRIMARY KEY, params text NOT NULL, body text NOT NULL);
-CREATE OR REPLACE FUNCTION datediff(u text, a timestamp, b timestamp) RETURNS int LANGUAGE sql IMMUTABLE AS $$
-  SELECT CASE WHEN lower(u) IN ('dd','d','day') THEN b::date - a::date
-    WHEN lower(u) IN ('mm','m','month') THEN ((extract(year FROM b) - extract(year FROM a)) * 12 + extract(month FROM b) - extract(month FROM a))::int
-    WHEN lower(u) IN ('yy','yyyy','year') THEN (extract(year FROM b) - extract(year FROM a))::int END $$;
-CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp LANGUAGE sql AS 'SELECT localtimestamp(3)';
+CREATE OR REPLACE FUNCTION datediff(u text, a timestamp, b timestamp) RETURNS int LANGUAGE sql IMMUTABLE AS 'SELECT b::date - a::date';
 DO $$ BEGIN CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;";
 

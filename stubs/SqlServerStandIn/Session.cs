@@ -71,15 +71,8 @@ class Session : IDisposable
                     if (toks[i][0] == '@' && ps.TryGetValue(toks[i].ToLowerInvariant(), out var v)) toks[i] = v;
             foreach (var s in Split(toks))
             {
-                string f = Up(s[0]), g = s.Count > 1 ? Up(s[1]) : "";
-                if (f is "SET" or "USE" or "PRINT") continue;
-                if ((f is "CREATE" or "ALTER") && IsProc(s)) { SaveProc(s); w.Done(done, 1, 0, 0); continue; }
-                if (f == "DROP" && g.StartsWith("PROC"))
-                {
-                    using var c = new NpgsqlCommand("DELETE FROM standin_procs WHERE name = $1", pg);
-                    c.Parameters.AddWithValue(ProcName(s, Up(s[2]) == "IF" ? 4 : 2)); c.ExecuteNonQuery();
-                    w.Done(done, 1, 0, 0); continue;
-                }
+                string f = Up(s[0]);
+                if (f == "CREATE" && IsProc(s)) { SaveProc(s); w.Done(done, 1, 0, 0); continue; }
                 sql = Translate(s);
                 Statement(sql, s, f, w, done);
             }
@@ -123,7 +116,6 @@ class Session : IDisposable
             w.I32(0); w.U16(1);
             if (ft == typeof(int) || ft == typeof(long)) { kind[i] = 'i'; w.B(0x26); w.B(4); }
             else if (ft == typeof(short) || ft == typeof(bool)) { kind[i] = 'b'; w.B(0x68); w.B(1); }
-            else if (ft == typeof(double) || ft == typeof(float)) { kind[i] = 'f'; w.B(0x6D); w.B(8); }
             else if (ft == typeof(DateTime)) { kind[i] = 'd'; w.B(0x6F); w.B(8); }
             else if (ft == typeof(decimal))
             {
@@ -156,7 +148,6 @@ class Session : IDisposable
                 {
                     case 'i': w.B(4); w.I32((int)Convert.ToInt64(v)); break;
                     case 'b': w.B(1); w.B(Convert.ToInt32(v) != 0 ? 1 : 0); break;
-                    case 'f': w.B(8); w.I64(BitConverter.DoubleToInt64Bits(Convert.ToDouble(v))); break;
                     case 'd':
                         var t = (DateTime)v;
                         w.B(8); w.I32((t.Date - new DateTime(1900, 1, 1)).Days);
@@ -176,20 +167,13 @@ class Session : IDisposable
         w.Done(done, 0x11, 0xC1, rows.Count);
     }
 
-    // CREATE [OR ALTER] PROC[EDURE] name @p type, ... AS body: kept in PostgreSQL, run on each call.
-    static bool IsProc(List<string> s) => s.Count > 2 && (Up(s[1]).StartsWith("PROC") || Up(s[1]) == "OR" && s.Count > 3 && Up(s[3]).StartsWith("PROC"));
-
-    static string ProcName(List<string> s, int i)
-    {
-        string n = "";
-        while (i < s.Count && s[i][0] != '@' && s[i] != "(" && Up(s[i]) != "AS") n += s[i++];
-        return n[(n.LastIndexOf('.') + 1)..].ToLowerInvariant();
-    }
+    // CREATE PROC[EDURE] name @p type, ... AS body: kept in PostgreSQL, run on each call.
+    static bool IsProc(List<string> s) => s.Count > 2 && Up(s[1]).StartsWith("PROC");
 
     void SaveProc(List<string> s)
     {
-        int i = Up(s[1]) == "OR" ? 4 : 2, depth = 0;
-        string name = ProcName(s, i);
+        int i = 3, depth = 0;
+        string name = s[2].ToLowerInvariant();
         var ps = new List<string>();
         for (; i < s.Count; i++)
         {
@@ -211,32 +195,30 @@ class Session : IDisposable
         int t = r.U8(); cast = "";
         switch (t)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24:
+            case 0x26: case 0x68: case 0x6F:
                 {
                     r.U8(); int n = r.U8();
-                    cast = t switch { 0x26 => "::int", 0x68 => "::smallint", 0x6D => "::float8", 0x6F => "::timestamp", _ => "" };
+                    cast = t switch { 0x26 => "::int", 0x68 => "::smallint", _ => "::timestamp" };
                     if (n == 0) return null;
                     var b = r.Take(n);
                     if (t == 0x26) return n == 1 ? b[0] : n == 2 ? BitConverter.ToInt16(b) : n == 4 ? BitConverter.ToInt32(b) : BitConverter.ToInt64(b);
                     if (t == 0x68) return b[0] != 0 ? 1 : 0;
-                    if (t == 0x6D) return n == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b);
-                    if (t == 0x24) return new Guid(b).ToString();
                     var day = new DateTime(1900, 1, 1);
                     return n == 4 ? day.AddDays(BitConverter.ToUInt16(b)).AddMinutes(BitConverter.ToUInt16(b, 2))
                         : day.AddDays(BitConverter.ToInt32(b)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) / 0.3));
                 }
-            case 0x6A: case 0x6C:
+            case 0x6C:
                 {
                     r.U8(); r.U8(); int sc = r.U8(), n = r.U8(); cast = "::numeric";
                     if (n == 0) return null;
                     var b = r.Take(n); Array.Resize(ref b, 17);
                     return new decimal(BitConverter.ToInt32(b, 1), BitConverter.ToInt32(b, 5), BitConverter.ToInt32(b, 9), b[0] == 0, (byte)sc);
                 }
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0x63: case 0x23:
+            case 0xE7: case 0x63:
                 {
-                    var enc = t is 0xE7 or 0xEF or 0x63 ? Encoding.Unicode : Encoding.Latin1;
-                    int max = t is 0x63 or 0x23 ? r.I32() : r.U16(); r.Take(5);
-                    if (t is 0x63 or 0x23) { int n = r.I32(); return n < 0 ? null : enc.GetString(r.Take(n)); }
+                    var enc = Encoding.Unicode;
+                    int max = t == 0x63 ? r.I32() : r.U16(); r.Take(5);
+                    if (t == 0x63) { int n = r.I32(); return n < 0 ? null : enc.GetString(r.Take(n)); }
                     if (max != 0xFFFF) { int n = r.U16(); return n == 0xFFFF ? null : enc.GetString(r.Take(n)); }
                     if (r.I64() == -1) return null;
                     var m = new MemoryStream();

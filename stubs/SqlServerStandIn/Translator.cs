@@ -1,7 +1,7 @@
 // Stand-in for SQL Server, not the real server: speaks TDS 7.4 to SqlClient and hands every
 // statement to PostgreSQL 15. This file: the T-SQL -> PostgreSQL translation, token by token.
-// It covers only the T-SQL the project sends: table hints, TOP, ISNULL, DATEDIFF, [names], N'..',
-// the T-SQL type names in DDL and casts, and statements split as SQL Server splits a batch.
+// It covers only the T-SQL the project sends: NOLOCK hints, TOP, ISNULL, DATEDIFF(dd, ..), the
+// T-SQL type names of sql/schema.sql, and statements split as SQL Server splits a batch.
 static class Translator
 {
     public static string Up(string t) => t.ToUpperInvariant();
@@ -18,19 +18,11 @@ static class Translator
             if (char.IsWhiteSpace(c)) { i++; continue; }
             if (c == '-' && i + 1 < n && s[i + 1] == '-') { while (i < n && s[i] != '\n') i++; continue; }
             if (c == '/' && i + 1 < n && s[i + 1] == '*') { int e = s.IndexOf("*/", i + 2); i = e < 0 ? n : e + 2; continue; }
-            if ((c == 'N' || c == 'n') && i + 1 < n && s[i + 1] == '\'') { st = ++i; c = '\''; }
             if (c == '\'')
             {
                 for (i++; i < n; i++)
                     if (s[i] == '\'') { if (i + 1 < n && s[i + 1] == '\'') i++; else break; }
                 i = Math.Min(i + 1, n);
-            }
-            else if (c == '[' || c == '"')
-            {
-                int e = s.IndexOf(c == '[' ? ']' : '"', i + 1); if (e < 0) e = n;
-                string id = s[(i + 1)..e]; i = e + 1;
-                r.Add(id.All(ch => char.IsLetterOrDigit(ch) || ch == '_') ? id : "\"" + id + "\"");
-                continue;
             }
             else if (char.IsLetter(c) || c == '_' || c == '@' || c == '#')
                 while (i < n && (char.IsLetterOrDigit(s[i]) || "_@#$.".Contains(s[i]))) i++;
@@ -50,7 +42,7 @@ static class Translator
     public static List<List<string>> Split(List<string> t)
     {
         var all = new List<List<string>>(); var cur = new List<string>();
-        bool whole = t.Count > 2 && Up(t[0]) is "CREATE" or "ALTER" && (Up(t[1]).StartsWith("PROC") || Up(t[1]) == "OR");
+        bool whole = t.Count > 2 && Up(t[0]) == "CREATE" && Up(t[1]).StartsWith("PROC");
         int depth = 0;
         foreach (var x in t)
         {
@@ -65,12 +57,11 @@ static class Translator
 
     static bool Starts(string u, string first, string prev)
     {
-        if (prev is "ON" or "UNION" or "ALL" or "EXCEPT" or "INTERSECT" || first is "ALTER" or "WITH") return false;
+        if (prev is "UNION" or "ALL") return false;
         return u switch
         {
             "SELECT" => first is not ("INSERT" or "CREATE"),
-            "SET" => first != "UPDATE" && prev is not ("DELETE" or "UPDATE"),
-            "INSERT" or "UPDATE" or "DELETE" or "CREATE" or "DROP" or "TRUNCATE" or "USE" => true,
+            "INSERT" or "UPDATE" or "DELETE" or "CREATE" => true,
             _ => false
         };
     }
@@ -85,7 +76,7 @@ static class Translator
         for (int i = 0; i < t.Count; i++)
         {
             string x = t[i], u = Up(x);
-            if (x == "(" && At(i + 1) is "NOLOCK" or "READUNCOMMITTED" or "ROWLOCK" or "UPDLOCK" or "HOLDLOCK" && At(i + 2) == ")")
+            if (x == "(" && At(i + 1) == "NOLOCK" && At(i + 2) == ")")
             {
                 if (o.Count > 0 && Up(o[^1]) == "WITH") o.RemoveAt(o.Count - 1);
                 i += 2; continue;
@@ -97,8 +88,6 @@ static class Translator
                 if (At(i + 1) == "(") { limits[depth] = t[i + 2]; i += 3; } else limits[depth] = t[++i];
                 continue;
             }
-            if (u == "DBO" && At(i + 1) == ".") { i++; continue; }
-            if (u.StartsWith("DBO.")) x = x[4..];
             switch (u)
             {
                 case "ISNULL": x = "COALESCE"; break;
@@ -106,12 +95,10 @@ static class Translator
                 case "BIT": x = "smallint"; break;
                 case "TINYINT": case "SMALLINT": x = "integer"; break;
                 case "DATETIME": x = "timestamp(3)"; break;
-                case "NTEXT": x = "text"; break;
-                case "NVARCHAR": case "VARCHAR": case "NCHAR":
+                case "NVARCHAR":
                     if (At(i + 1) == "(" && At(i + 2) == "MAX") { x = "text"; i += 3; }
-                    else x = u == "NCHAR" ? "char" : "varchar";
+                    else x = "varchar";
                     break;
-                case "CLUSTERED": case "NONCLUSTERED": continue;
             }
             o.Add(x);
         }
