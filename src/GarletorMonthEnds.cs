@@ -19,16 +19,18 @@ namespace GarletorTCP
         public static AccountingReconStruct GetDepositLedgerReportData(int pReconID)
         {
             AccountingReconStruct lData = DayEndAnalysisClass.GetAccountingLedgerBalances(pReconID);
-            lData.MinReconID = -1;
             lData.Transactions = new List<AccountingTransStruct>();
             try
             {
                 using (SqlConnection lConn = Utils.newConnection())
                 {
                     lConn.Open();
+                    using (SqlCommand lComm = new SqlCommand("SELECT ISNULL(MIN(SalesReconID),-1) FROM SdSalesRecon WHERE DepositLedger_Opening IS NOT NULL", lConn))
+                        lData.MinReconID = Convert.ToInt32(lComm.ExecuteScalar());
+
+                    // A day-end without a row leaves both dates unset.
                     using (SqlCommand lComm = new SqlCommand("SELECT SalesReconDate," +
-                        "(SELECT TOP 1 R2.SalesReconDate FROM SdSalesRecon R2 WHERE R2.SalesReconID<@ReconID ORDER BY R2.SalesReconID DESC)," +
-                        "(SELECT MIN(R3.SalesReconID) FROM SdSalesRecon R3 WHERE R3.DepositLedger_Opening IS NOT NULL) " +
+                        "(SELECT TOP 1 R2.SalesReconDate FROM SdSalesRecon R2 WHERE R2.SalesReconID<@ReconID ORDER BY R2.SalesReconID DESC) " +
                         "FROM SdSalesRecon WHERE SalesReconID=@ReconID", lConn))
                     {
                         lComm.Parameters.Add("@ReconID", SqlDbType.Int).Value = pReconID;
@@ -38,7 +40,6 @@ namespace GarletorTCP
                             {
                                 lData.ReconDate = Utils.SQLGetDateTime(lReader, 0);
                                 lData.PrevReconDate = Utils.SQLGetDateTime(lReader, 1);
-                                lData.MinReconID = Utils.SQLGetId(lReader, 2);
                             }
                         }
                     }
@@ -50,8 +51,8 @@ namespace GarletorTCP
                         "AND (SalesReconID=@ReconID OR (DateEffective>@PrevReconDate AND DateEffective<=@ReconDate)) ORDER BY TransactionID", lConn))
                     {
                         lComm.Parameters.Add("@ReconID", SqlDbType.Int).Value = pReconID;
-                        lComm.Parameters.Add("@ReconDate", SqlDbType.DateTime).Value = lData.ReconDate;
-                        lComm.Parameters.Add("@PrevReconDate", SqlDbType.DateTime).Value = lData.PrevReconDate;
+                        lComm.Parameters.Add("@ReconDate", SqlDbType.DateTime).Value = Utils.SQLSetDateTimeParm(lData.ReconDate);
+                        lComm.Parameters.Add("@PrevReconDate", SqlDbType.DateTime).Value = Utils.SQLSetDateTimeParm(lData.PrevReconDate);
                         using (SqlDataReader lReader = lComm.ExecuteReader())
                         {
                             while (lReader.Read())

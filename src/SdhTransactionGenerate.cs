@@ -52,8 +52,8 @@ namespace GarletorReceipting
         /// <summary>
         /// Charges each night from arrival to the night before departure, to ChargeTo_ReservationID
         /// and ChargeTo_AccountID (the guest when there is no account), with the original
-        /// reservation as TransferedFrom_ReservationID. pSkipChargedNights: a night that has a room
-        /// charge already is passed over. pChargeZeroRates: a rate of zero is posted too. Returns
+        /// reservation as TransferedFrom_ReservationID. pSkipChargedNights: a night that has a charge for
+        /// the room already is passed over. pChargeZeroRates: a rate of zero is posted too. Returns
         /// the amount charged.
         /// </summary>
         public decimal ChargeReservation(ChargeInfo pCharge, int pActiveUserID, bool pSkipChargedNights, bool pChargeZeroRates)
@@ -65,7 +65,7 @@ namespace GarletorReceipting
                 if (GarletorCache.IsZero(lPrice) && !pChargeZeroRates)
                     return 0;
 
-                List<DateTime> lCharged = pSkipChargedNights ? getChargedNights(pCharge.Original_ReservationID) : new List<DateTime>();
+                List<DateTime> lCharged = pSkipChargedNights ? getChargedNights(pCharge.Original_ReservationID, pCharge.ProductID) : new List<DateTime>();
                 for (DateTime lNight = pCharge.DateArrival.Date; lNight < pCharge.DateDeparture.Date; lNight = lNight.AddDays(1))
                 {
                     if (mUpToToday && lNight > DateTime.Today)
@@ -107,19 +107,19 @@ namespace GarletorReceipting
         }
 
         /// <summary>
-        /// The nights that have a room charge, counted as the day-end counts them.
+        /// The nights that have an uncancelled, non-zero charge for the reservation's own product,
+        /// whatever that product's type.
         /// </summary>
-        private static List<DateTime> getChargedNights(int pReservationID)
+        private static List<DateTime> getChargedNights(int pReservationID, int pProductID)
         {
             List<DateTime> lNights = new List<DateTime>();
             using (SqlConnection lConn = Utils.newConnection())
             {
-                using (SqlCommand lComm = new SqlCommand("SELECT T.DateEffective FROM SdTransactions T " +
-                    "INNER JOIN GarletorProducts P ON T.ProductID=P.ProductID " +
-                    "INNER JOIN GarletorProductTypes PT ON P.ProductTypeID=PT.ProductTypeID " +
-                    "WHERE PT.ProductTypeType=0 AND T.Amount<>0 AND T.Cancel_TransactionID IS NULL AND T.TransferedFrom_ReservationID=@ResID", lConn))
+                using (SqlCommand lComm = new SqlCommand("SELECT DateEffective FROM SdTransactions " +
+                    "WHERE ProductID=@ProductID AND Amount<>0 AND Cancel_TransactionID IS NULL AND TransferedFrom_ReservationID=@ResID", lConn))
                 {
                     lComm.Parameters.Add("@ResID", SqlDbType.Int).Value = pReservationID;
+                    lComm.Parameters.Add("@ProductID", SqlDbType.Int).Value = pProductID;
                     lConn.Open();
                     using (SqlDataReader lReader = lComm.ExecuteReader())
                     {

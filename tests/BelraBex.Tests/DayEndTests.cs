@@ -66,6 +66,9 @@ namespace BelraBex.Tests
             mDb.Insert("GarletorProducts", new { ProductID = 450, Name = "Room", ProductTypeID = 1, IsActive = true });
             mDb.Insert("GarletorRates", new { RateNameID = 5, ProductID = 450, Price = 100m });
             mDb.Insert("GarletorRates", new { RateNameID = 6, ProductID = 450, Price = 80m });
+            mDb.Insert("GarletorProductTypes", new { ProductTypeID = 2, ProductTypeType = 2 });
+            mDb.Insert("GarletorProducts", new { ProductID = 451, Name = "Hall", ProductTypeID = 2, IsActive = true });
+            mDb.Insert("GarletorRates", new { RateNameID = 6, ProductID = 451, Price = 500m });
             GarletorCache.ActiveVenue.DefaultReservationRateNameID = 6;
             // Three nights from yesterday: tomorrow's night is not charged yet.
             mDb.Insert("SdReservations", new { ReservationID = 4001, ProductID = 450, RateNameID = 5, Agent_AccountID = 460, IsActive = true, ReservationStatusID = 2,
@@ -76,11 +79,15 @@ namespace BelraBex.Tests
                 DateArrival = mToday, DateDepart = mToday.AddDays(1) });
             mDb.Insert("SdReservations", new { ReservationID = 4200, ProductID = 450, RateNameID = 5, IsActive = true, ReservationStatusID = 3,
                 DateArrival = mToday.AddDays(-1), DateDepart = mToday.AddDays(1) });
+            // A hall is not a room type, so the given SQL selects it again at every day-end.
+            mDb.Insert("SdReservations", new { ReservationID = 4300, ProductID = 451, IsConfRoom = true, IsActive = true, ReservationStatusID = 2,
+                DateArrival = mToday.AddDays(-1), DateDepart = mToday.AddDays(1) });
 
             Assert.True(DayEndAnalysisClass.DayEndGenTransButton(1));
             DayEndAnalysisClass.DayEndGenTransButton(1);
 
-            Assert.Equal(new[] { "4001/4001/460/100.00", "4001/4001/460/100.00", "4100/4100/461/100.00", "4101/4100/461/80.00" }, mDb.Rows(
+            Assert.Equal(new[] { "4001/4001/460/100.00", "4001/4001/460/100.00", "4100/4100/461/100.00", "4101/4100/461/80.00",
+                "4300/4300//500.00", "4300/4300//500.00" }, mDb.Rows(
                 "SELECT TransferedFrom_ReservationID, ReservationID, AccountID, Amount FROM SdTransactions ORDER BY TransferedFrom_ReservationID, DateEffective"));
             Assert.Equal(new[] { mToday.AddDays(-1), mToday }, mDb.Rows("SELECT DateEffective FROM SdTransactions WHERE ReservationID=@ResID ORDER BY DateEffective",
                 new { ResID = 4001 }).Select(d => DateTime.Parse(d, CultureInfo.InvariantCulture)));
@@ -109,6 +116,15 @@ namespace BelraBex.Tests
             Assert.Equal(new[] { "4001", "  Deposit", "200.00" }, new[] { lReceived.Folio, lReceived.Description, lReceived.DR });
             var lApplied = DayEndAnalysisClass.DepositLedgerPrintReportSubItems(lReport.Rows[2], 11).Single();
             Assert.Equal(new[] { "4002", "-300.00", "Deposits Applied - 5002" }, new[] { lApplied.Folio, lApplied.CR, lApplied.Tag.Description });
+
+            // No day-end chosen (-1): no row, so nothing is read, but the first day-end with openings is still found.
+            var lNone = GarletorMonthEnds.GetDepositLedgerReportData(-1);
+            Assert.Equal(new object[] { 10, DateTime.MinValue, DateTime.MinValue, 0 }, new object[] { lNone.MinReconID, lNone.ReconDate, lNone.PrevReconDate, lNone.Transactions.Count });
+            var lNoneReport = DayEndAnalysisClass.DepositLedgerPrintReport(lNone, -1);
+            Assert.Empty(lNoneReport.Rows);
+            Assert.Equal("No information for this day-end. opening balances start on day-end number10", lNoneReport.ErrorMessage);
+            mDb.Exec("UPDATE SdSalesRecon SET DepositLedger_Opening=NULL");
+            Assert.Equal("No opening balance is set", DayEndAnalysisClass.DepositLedgerPrintReport(GarletorMonthEnds.GetDepositLedgerReportData(-1), -1).ErrorMessage);
         }
     }
 }
