@@ -24,9 +24,8 @@ EXCEPTION WHEN duplicate_function THEN NULL; END $$;";
             switch (args[i])
             {
                 case "--port": port = int.Parse(args[i + 1]); break;
-                case "--pg": PgConn = args[i + 1]; break;
                 case "--init": init = args[i + 1]; break;
-                default: Console.Error.WriteLine("usage: SqlServerStandIn [--port N] [--pg CONNSTR] [--init FILE]"); return 2;
+                default: Console.Error.WriteLine("usage: SqlServerStandIn [--port N] [--init FILE]"); return 2;
             }
         using (var c = new NpgsqlConnection(PgConn)) { c.Open(); new NpgsqlCommand(Setup, c).ExecuteNonQuery(); }
         if (init != null)
