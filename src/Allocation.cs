@@ -75,7 +75,7 @@ namespace BelraBex
                     }
                 }
 
-                if (!isNew && success)
+                if (isNew && success)
                 {
                     GarletorActivityLog.AddActivity("User added room(s) to allocated list from " + mFromDate.ToShortDateString() + " to " + mToDate.ToShortDateString(), Enums.ActivityCategory.System, -1, pActiveUserID);
                 }

@@ -65,7 +65,7 @@ namespace BelraBex
                          "WHERE VenueID=" + pVenueID;
 
 
-                if (pFromDate != DateTime.MinValue && pFromDate != DateTime.MinValue)
+                if (pFromDate != DateTime.MinValue && pToDate != DateTime.MinValue)
                 {
                     strSQL += " AND ToDate>=@FromDate AND FromDate<=@ToDate " +
                               "ORDER BY ProductID" ;
@@ -76,7 +76,7 @@ namespace BelraBex
                     conn.Open();
                     using (SqlCommand cmd = new SqlCommand(strSQL, conn))
                     {
-                        if (pFromDate != DateTime.MinValue && pFromDate != DateTime.MinValue)
+                        if (pFromDate != DateTime.MinValue && pToDate != DateTime.MinValue)
                         {    
                             cmd.Parameters.Add("@FromDate", SqlDbType.DateTime).Value = pFromDate.Date;
                             cmd.Parameters.Add("@ToDate", SqlDbType.DateTime).Value = pToDate.Date;

@@ -83,7 +83,7 @@ namespace BelraBex
 
                     if (pEntireGroup)
                     {
-                        strSQL += " AND C.ReservationID IN (SELECT ReservationID FROM SdReservations WHERE (Group_ReservationID IS NOT NULL AND Group_ReservationID=@ResID) OR ReservationID=@ResID AND IsActive=" + Utils.SQLBoolean(true) + ")";
+                        strSQL += " AND C.ReservationID IN (SELECT ReservationID FROM SdReservations WHERE ((Group_ReservationID IS NOT NULL AND Group_ReservationID=@ResID) OR ReservationID=@ResID) AND IsActive=" + Utils.SQLBoolean(true) + ")";
                     }
                     else
                     {
@@ -211,9 +211,10 @@ namespace BelraBex
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                msgStr = "";
+                Utils.WriteLog(ex, Utils.LogType.DataError);
+                throw new Exception("Could not check the balances for check-out", ex);
             }
 
             retObj.MessageText = msgStr;

@@ -191,6 +191,7 @@ namespace BelraBex
             catch (Exception ex)
             {
                 SBase.Utils.WriteLog(ex, SBase.Utils.LogType.POS);
+                throw new Exception("Could not load the ledger balances", ex);
             }
 
             return ledgerBalances;

@@ -502,9 +502,8 @@ namespace BelraBex
                 }
                 catch (Exception ex)
                 {
-                    // Errors are logged rather than thrown, so the caller receives whatever rows
-                    // were read before the failure, possibly none.
                     SBase.Utils.WriteLog(ex, SBase.Utils.LogType.SqlError);
+                    throw new Exception("Could not load the debtors report", ex);
                 }
 
                 return Records;

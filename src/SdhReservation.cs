@@ -41,9 +41,9 @@ namespace BelraBex
                     lConn.Open();
                     using (SqlCommand lComm = new SqlCommand(lSQLStr, lConn))
                     {
-                        // DateTime.MaxValue is written as the "no auto-cancel date" marker rather
+                        // The largest SQL datetime is written as the "no auto-cancel date" marker rather
                         // than NULL, so readers of AutoCancelDate must treat that value as empty.
-                        lComm.Parameters.Add("@AutoCancelDate", SqlDbType.DateTime).Value = DateTime.MaxValue;
+                        lComm.Parameters.Add("@AutoCancelDate", SqlDbType.DateTime).Value = SqlDateTime.MaxValue.Value;
                         // Returns false when no reservation has this ID.
                         if (lComm.ExecuteNonQuery() > 0)
                            lReturn = true;
@@ -271,9 +271,12 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                lConn.Close();
                 Utils.WriteLog(ex, Utils.LogType.DataError);
                 throw new Exception("Could not change the web reservation", ex);
+            }
+            finally
+            {
+                lConn.Close();
             }
         }
 
@@ -349,6 +352,7 @@ namespace BelraBex
             catch (Exception E)
             {
                 Utils.WriteLog(E, Utils.LogType.DataError);
+                throw new Exception("Could not list the arriving reservations", E);
             }
 
             return arrivalListings;

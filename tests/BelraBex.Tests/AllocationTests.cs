@@ -58,8 +58,8 @@ namespace BelraBex.Tests
             var lSaved = AllocationsClass.GetAllAllocations(1).OrderBy(a => a.AllocationID).ToList();
             Assert.Equal(new[] { "Room 1", "Room 2" }, lSaved.Select(a => a.Name));
             Assert.Equal(mDay.AddDays(3), lSaved[1].ToDate);
-            // Only the update is logged.
-            Assert.Equal(1, mDb.Scalar("SELECT COUNT(*) FROM SdActivityLog WHERE UserID=@UserID", new { UserID = 7 }));
+            // The two added allocations are logged, and the update is not.
+            Assert.Equal(2, mDb.Scalar("SELECT COUNT(*) FROM SdActivityLog WHERE UserID=@UserID", new { UserID = 7 }));
             Assert.StartsWith("User added room(s) to allocated list from", (string)mDb.Scalar("SELECT Description FROM SdActivityLog"));
 
             Assert.True(AllocationsClass.RemoveAllocations(new List<Allocation> { lSaved[0] }, 7));

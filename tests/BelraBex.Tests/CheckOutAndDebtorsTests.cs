@@ -69,6 +69,7 @@ namespace BelraBex.Tests
             invoice(lGuestCharge, transaction(3001, 301, 0, -100m, true));
             invoice(lAgentCharge, transaction(3001, 0, 360, -200m, true));
             Assert.Equal("", message(3001));
+            Assert.StartsWith("Could not", mDb.WithoutDatabase(() => message(3001))?.Message);
         }
 
         [Fact]

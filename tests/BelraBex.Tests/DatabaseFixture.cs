@@ -64,6 +64,31 @@ namespace BelraBex.Tests
             return lRows.ToArray();
         }
 
+        /// <summary>
+        /// Runs pCall with pSettings added to the connection string, and gives back what it threw.
+        /// </summary>
+        public Exception WithSettings(string pSettings, Action pCall)
+        {
+            string lConnectionString = Utils.ConnectionString;
+            Utils.ConnectionString = lConnectionString + ";" + pSettings;
+            try
+            {
+                return Record.Exception(pCall);
+            }
+            finally
+            {
+                Utils.ConnectionString = lConnectionString;
+            }
+        }
+
+        /// <summary>
+        /// What pCall throws while the database cannot be reached.
+        /// </summary>
+        public Exception WithoutDatabase(Action pCall)
+        {
+            return WithSettings("Data Source=127.0.0.1,1;Connect Timeout=1", pCall);
+        }
+
         public void Exec(string pSQL, object pArgs = null)
         {
             using (SqlConnection lConn = Utils.newConnection())

@@ -57,6 +57,7 @@ namespace BelraBex.Tests
 
             Assert.Equal(new[] { 100m, 50m, 10m, 20m, 1002m }, new[] { lBalances.DepositLedgerOpening, lBalances.InHouseLedgerOpening,
                 lBalances.DebtorLedgerOpening, lBalances.DebtorLedgerClosing, lBalances.OpeningBalance });
+            Assert.StartsWith("Could not", mDb.WithoutDatabase(() => DayEndAnalysisClass.GetAccountingLedgerBalances(2))?.Message);
         }
 
         [Fact]

@@ -54,6 +54,7 @@ namespace BelraBex.Tests
             Assert.Equal(new[] { "Ann", "Bo" }, lArrivals[0].Guests.Select(g => g.Firstname));
             Assert.Equal("ann@example.org", lArrivals[0].Guests[0].Email);
             Assert.Empty(lArrivals[1].Guests);
+            Assert.StartsWith("Could not", mDb.WithoutDatabase(() => SdhReservation.ListReservationsArriving(mDay, mDay))?.Message);
         }
 
         [Fact]
@@ -136,6 +137,8 @@ namespace BelraBex.Tests
 
             Assert.True(SdhReservation.SetWebChecked(new List<int> { 2101, 2102 }));
             SdhReservation.SetWebChecked(2120);
+            // Each call gives its connection back, so a pool of one serves them all.
+            Assert.Null(mDb.WithSettings("Max Pool Size=1;Connect Timeout=2", () => { SdhReservation.SetWebChecked(2120); SdhReservation.SetWebChecked(2120); }));
             Assert.False(SdhReservation.SetWebChecked(new List<int>()));
             Assert.Equal(new object[] { true, true, true, false }, new[] { column("IntChecked", 2101), column("IntChecked", 2102), column("IntChecked", 2120), column("IntChecked", 2103) });
 
