@@ -57,7 +57,7 @@ namespace BelraBex
                 // Paging is 1-based on newest-first row numbers, with 30 rows per page; pFrom 1
                 // gives rows 1 to 30. A negative pFrom returns every day-end.
                 if (pFrom >= 0)
-                    mySQLSelect += " FROM(SELECT ROW_NUMBER() OVER(ORDER BY SalesReconID DESC) AS RowNum, * FROM SdSalesRecon) AS DayEnds WHERE RowNum >= " + pFrom + " AND RowNum < " + ((pFrom + 30)) + " ORDER BY RowNum";
+                    mySQLSelect += " FROM(SELECT ROW_NUMBER() OVER(ORDER BY SalesReconID DESC) AS RowNum, * FROM SdSalesRecon) AS DayEnds WHERE RowNum >= " + pFrom + " AND RowNum < " + (pFrom + 30) + " ORDER BY RowNum";
                 else
                     mySQLSelect += " FROM SdSalesRecon AS DayEnds ORDER BY SalesReconID DESC";
                 using (var sqlcon = SBase.Utils.newConnection())
@@ -199,9 +199,9 @@ namespace BelraBex
 
         #region Day End Transactions
         /// <summary>
-        /// Posts room charges for active, arrived reservations that are not in status 3 or 4 and
-        /// have fewer non-zero, uncancelled charges of product type 0 than nights booked. Example:
-        /// a 3-night stay with 2 such charges is charged again.
+        /// Posts room charges for active, arrived reservations that are not Departed or ActiveOut
+        /// and have fewer non-zero, uncancelled charges of product type 0 than nights booked.
+        /// Example: a 3-night stay with 2 such charges is charged again.
         /// </summary>
         public static bool DayEndGenTransButton(int pActiveUserID)
         {
@@ -214,34 +214,33 @@ namespace BelraBex
                 //get reservations should be checked that are still active but
                 //past the day end date to ensure that the correct charges
                 //are generated and have all details included
-                string mySQLWhere =
+                string mySQLSelect =
                     "SELECT ProductID,RateNameID,Adults,Child1,Child2,Child3,Conf_ReservationID," +
                         "CustomRateID,DateArrival,DateDepart,IsConfRoom,ReservationID,Group_ReservationID,ChargeMaster," +
                         "(SELECT G.Agent_AccountID FROM SdReservations G WHERE G.ReservationID=SdReservations.Group_ReservationID),Agent_AccountID," +
                         "TempStorage " +
                         "FROM SdReservations WHERE SdReservations.IsActive=" + SBase.Utils.SQLBoolean(true) + " " +
                         "AND SdReservations.DateArrival<=@DateArrival " +
-                        "AND SdReservations.ReservationStatusID<>" + 4 + " AND SdReservations.ReservationStatusID<>" + 3 + " " +
+                        "AND SdReservations.ReservationStatusID<>" + (int)Enums.ReservationStatus.ActiveOut + " AND SdReservations.ReservationStatusID<>" + (int)Enums.ReservationStatus.Departed + " " +
                         "AND (DATEDIFF(dd, SdReservations.DateArrival, SdReservations.DateDepart) > " +
                         "(SELECT COUNT(*) FROM SdTransactions " +
                         "INNER JOIN GarletorProducts ON SdTransactions.ProductID=GarletorProducts.ProductID " +
                         "INNER JOIN GarletorProductTypes ON GarletorProducts.ProductTypeID=GarletorProductTypes.ProductTypeID " +
-                        "WHERE GarletorProductTypes.ProductTypeType=" +
-                        0 + " AND SdTransactions.Amount<>0 " +
+                        "WHERE GarletorProductTypes.ProductTypeType=0 AND SdTransactions.Amount<>0 " +
                         "AND SdTransactions.Cancel_TransactionID IS NULL " +
                         "AND SdTransactions.TransferedFrom_ReservationID=SdReservations.ReservationID))";
 
 
 
-                int tempchargeAccountId;
+                int lGroupReservationID;
                 List<ChargeInfo> lChargeList = new List<ChargeInfo>();
-                ChargeInfo role;
+                ChargeInfo lChargeInfo;
                 SdhTransactionGenerate chargeHandler = new SdhTransactionGenerate(true);
 
                 using (SqlConnection lConnection = SBase.Utils.newConnection())
                 {
                     lConnection.Open();
-                    SqlCommand lCommand = new SqlCommand(mySQLWhere, lConnection);
+                    SqlCommand lCommand = new SqlCommand(mySQLSelect, lConnection);
                     // Reservations are selected against today's date, not against the last day-end
                     // date.
                     lCommand.Parameters.Add("@DateArrival", SqlDbType.DateTime).Value = DateTime.Today.Date;
@@ -249,46 +248,46 @@ namespace BelraBex
                     {
                         while (lReader.Read())
                         {
-                            role = new ChargeInfo();
-                            role.ProductID = SBase.Utils.SQLGetId(lReader, 0);
-                            role.RateNameID = SBase.Utils.SQLGetId(lReader, 1);
-                            role.Adults = Convert.ToInt16(lReader["Adults"]);
-                            role.Child1 = Convert.ToInt16(lReader["Child1"]);
-                            role.Child2 = Convert.ToInt16(lReader["Child2"]);
-                            role.Child3 = Convert.ToInt16(lReader["Child3"]);
-                            role.ConfResID = SBase.Utils.SQLGetId(lReader, 6);
-                            role.CustomRateID = SBase.Utils.SQLGetId(lReader, 7);
-                            role.DateArrival = SBase.Utils.SQLGetDateTime(lReader, 8);
-                            role.DateDeparture = SBase.Utils.SQLGetDateTime(lReader, 9);
-                            role.IsConfRoom = Convert.ToBoolean(lReader["IsConfRoom"]);
-                            role.Original_ReservationID = SBase.Utils.SQLGetId(lReader, 11);
-                            tempchargeAccountId = SBase.Utils.SQLGetId(lReader, 12);
+                            lChargeInfo = new ChargeInfo();
+                            lChargeInfo.ProductID = SBase.Utils.SQLGetId(lReader, 0);
+                            lChargeInfo.RateNameID = SBase.Utils.SQLGetId(lReader, 1);
+                            lChargeInfo.Adults = Convert.ToInt16(lReader["Adults"]);
+                            lChargeInfo.Child1 = Convert.ToInt16(lReader["Child1"]);
+                            lChargeInfo.Child2 = Convert.ToInt16(lReader["Child2"]);
+                            lChargeInfo.Child3 = Convert.ToInt16(lReader["Child3"]);
+                            lChargeInfo.ConfResID = SBase.Utils.SQLGetId(lReader, 6);
+                            lChargeInfo.CustomRateID = SBase.Utils.SQLGetId(lReader, 7);
+                            lChargeInfo.DateArrival = SBase.Utils.SQLGetDateTime(lReader, 8);
+                            lChargeInfo.DateDeparture = SBase.Utils.SQLGetDateTime(lReader, 9);
+                            lChargeInfo.IsConfRoom = Convert.ToBoolean(lReader["IsConfRoom"]);
+                            lChargeInfo.Original_ReservationID = SBase.Utils.SQLGetId(lReader, 11);
+                            lGroupReservationID = SBase.Utils.SQLGetId(lReader, 12);
                             // Group guests flagged ChargeMaster are billed to the group
                             // reservation and its agent account; everyone else is billed to their
                             // own reservation and agent.
-                            if (tempchargeAccountId > 0 && Convert.ToBoolean(lReader["ChargeMaster"]))
+                            if (lGroupReservationID > 0 && Convert.ToBoolean(lReader["ChargeMaster"]))
                             {
-                                role.ChargeTo_ReservationID = tempchargeAccountId;
-                                role.ChargeTo_AccountID = SBase.Utils.SQLGetId(lReader, 14);
+                                lChargeInfo.ChargeTo_ReservationID = lGroupReservationID;
+                                lChargeInfo.ChargeTo_AccountID = SBase.Utils.SQLGetId(lReader, 14);
                             }
                             else
                             {
-                                role.ChargeTo_ReservationID = role.Original_ReservationID;
-                                role.ChargeTo_AccountID = SBase.Utils.SQLGetId(lReader, 15);
+                                lChargeInfo.ChargeTo_ReservationID = lChargeInfo.Original_ReservationID;
+                                lChargeInfo.ChargeTo_AccountID = SBase.Utils.SQLGetId(lReader, 15);
                             }
 
-                            role.DoSave = true;
-                            role.IsQuote = false;
+                            lChargeInfo.DoSave = true;
+                            lChargeInfo.IsQuote = false;
 
-                            role.IsTempStorage = Convert.ToBoolean(lReader["TempStorage"]);
+                            lChargeInfo.IsTempStorage = Convert.ToBoolean(lReader["TempStorage"]);
 
                             // When no rate name is set, the venue default rate is used.
-                            if (role.RateNameID <= 0)
+                            if (lChargeInfo.RateNameID <= 0)
                             {
-                                role.RateNameID = lActiveVenue.DefaultReservationRateNameID;
+                                lChargeInfo.RateNameID = lActiveVenue.DefaultReservationRateNameID;
                             }
 
-                            lChargeList.Add(role);
+                            lChargeList.Add(lChargeInfo);
                         }
                     }
                 }
@@ -425,8 +424,7 @@ namespace BelraBex
 
             int minReconID = pReportData.MinReconID;
 
-            DepositLedgerLabel lLabels;
-            lLabels = new DepositLedgerLabel();
+            DepositLedgerLabel lLabels = new DepositLedgerLabel();
             lLabels.Date = pReportData.ReconDate.ToShortDateString();
             lLabels.DpLabel = pReconID.ToString();
 
@@ -436,13 +434,7 @@ namespace BelraBex
                 // with opening balances; a pReconID of -1 always skips them.
                 if ((minReconID <= pReconID) && (pReconID != -1))
                 {
-                    DepositLedgerRow row1;
-                    DepositLedgerRow row2;
-                    DepositLedgerRow row3;
-                    DepositLedgerRow row4;
-                    DepositLedgerRow row5;
-
-                    row1 = new DepositLedgerRow();
+                    DepositLedgerRow row1 = new DepositLedgerRow();
                     row1.OBHeader = "Opening Balance";
                     row1.Tag = new TagStruct()
                     {
@@ -468,12 +460,10 @@ namespace BelraBex
 
                     lRows.Add(row1);
 
-                    row2 = new DepositLedgerRow();
-                    decimal dbReceived;
-                    dbReceived = 0;
+                    DepositLedgerRow row2 = new DepositLedgerRow();
+                    decimal dbReceived = 0;
 
-                    decimal dbApplied;
-                    dbApplied = 0;
+                    decimal dbApplied = 0;
 
                     if ((pReportData.Transactions != null) && (pReportData.Transactions.Count > 0))
                     {
@@ -494,12 +484,12 @@ namespace BelraBex
 
                     row2.OBHeader = "Deposits Received";
 
-                    TagStruct tempTag;
-                    tempTag = new TagStruct();
-                    tempTag.Description = "Deposits Received";
-                    tempTag.DepositsReceived = true;
+                    row2.Tag = new TagStruct()
+                    {
+                        Description = "Deposits Received",
+                        DepositsReceived = true,
+                    };
                     row2.FontBold = false;
-                    row2.Tag = tempTag;
 
                     row2.Folio = string.Empty;
                     row2.EffectiveDate = string.Empty;
@@ -507,7 +497,7 @@ namespace BelraBex
                     row2.DR = formatStringForDayEnd(dbReceived);
                     lRows.Add(row2);
 
-                    row3 = new DepositLedgerRow();
+                    DepositLedgerRow row3 = new DepositLedgerRow();
                     if ((pReportData.Transactions != null) && (pReportData.Transactions.Count > 0))
                     {
                         for (int i = 0; i < pReportData.Transactions.Count; i++)
@@ -542,7 +532,7 @@ namespace BelraBex
 
                     lRows.Add(row3);
 
-                    row4 = new DepositLedgerRow();
+                    DepositLedgerRow row4 = new DepositLedgerRow();
                     row4.OBHeader = "Movement";
                     row4.Tag = new TagStruct()
                     {
@@ -567,7 +557,7 @@ namespace BelraBex
 
                     lRows.Add(row4);
 
-                    row5 = new DepositLedgerRow();
+                    DepositLedgerRow row5 = new DepositLedgerRow();
                     row5.OBHeader = "Closing Balance";
                     row5.Tag = new TagStruct()
                     {
@@ -619,15 +609,13 @@ namespace BelraBex
         {
             List<DepositLedgerRow> subitems = new List<DepositLedgerRow>();
 
-            DepositLedgerRow newitem;
-            AccountingReconStruct reportData;
             // The report data is read again for each call here, rather than reusing what the
             // summary was built from.
-            reportData = GarletorMonthEnds.GetDepositLedgerReportData(pReconID);
+            AccountingReconStruct reportData = GarletorMonthEnds.GetDepositLedgerReportData(pReconID);
 
             var tag = pItem.Tag;
 
-            if ((pItem.Tag.Description == tag.Description) && ((reportData.Transactions != null) && (reportData.Transactions.Count > 0)))
+            if ((reportData.Transactions != null) && (reportData.Transactions.Count > 0))
             {
                 for (int i = 0; i < reportData.Transactions.Count; i++)
                 {
@@ -641,10 +629,10 @@ namespace BelraBex
                                                reportData.ReconDate,
                                                reportData.PrevReconDate))))
                     {
-                        newitem = new DepositLedgerRow();
+                        DepositLedgerRow newitem = new DepositLedgerRow();
                         newitem.Description = "  " + reportData.Transactions[i].Description;
 
-                        var tag1 = new TagStruct()
+                        newitem.Tag = new TagStruct()
                         {
                             Description = tag.Description + " - " + reportData.Transactions[i].TransactionID,
                             DepositsApplied = tag.DepositsApplied,
@@ -653,10 +641,7 @@ namespace BelraBex
                             AccountID = reportData.Transactions[i].AccountID,
                         };
 
-                        newitem.Tag = tag1;
-
-                        string folio;
-                        folio = string.Empty;
+                        string folio = string.Empty;
                         if (reportData.Transactions[i].ReservationID > 0)
                         {
                             folio = reportData.Transactions[i].ReservationID.ToString();
