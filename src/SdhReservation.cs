@@ -67,7 +67,7 @@ namespace BelraBex
         /// <returns></returns>
         public static int GetFirstVenueProductIDFromConference(int pReservationID)
         {
-            int pProductID = -1;
+            int lProductID = -1;
             string lSQLStr = string.Empty;
             SqlDataReader lReader;
             SqlConnection lConn = Utils.newConnection();
@@ -82,7 +82,7 @@ namespace BelraBex
                 lConn.Open();
                 lReader = lComm.ExecuteReader();
                 if (lReader.Read())
-                    pProductID = Utils.SQLGetId(lReader, 0);
+                    lProductID = Utils.SQLGetId(lReader, 0);
 
                 lReader.Close();
 
@@ -94,7 +94,7 @@ namespace BelraBex
                 throw new Exception("Could not load the account details", lException);
             }
 
-            return pProductID;
+            return lProductID;
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace BelraBex
             if (pResIDs.Count <= 0)
                 return false;
 
-            bool pReturn = false;
+            bool lReturn = false;
             string lSQLStr = string.Empty;
             try
             {
@@ -239,7 +239,7 @@ namespace BelraBex
                         lConn.Open();
                         // True when at least one listed reservation exists; IDs that are missing
                         // are passed over without error.
-                        pReturn = (lComm.ExecuteNonQuery() > 0);
+                        lReturn = (lComm.ExecuteNonQuery() > 0);
                     }
                 }
             }
@@ -248,7 +248,7 @@ namespace BelraBex
                 Utils.WriteLog(ex, Utils.LogType.DataError);
                 throw new Exception("Could not change the web reservations", ex);
             }
-            return pReturn;
+            return lReturn;
         }
 
         /// <summary>
@@ -286,12 +286,12 @@ namespace BelraBex
         /// <param name="pStartDate">Start of arrival window</param>
         /// <param name="pEndDate">End of arrival window</param>
         /// <returns>All reservations that are arriving within the selected window</returns>
-        public static System.Collections.Generic.List<ReservationArrivalModel> ListReservationsArriving(DateTime pStartDate, DateTime pEndDate)
+        public static List<ReservationArrivalModel> ListReservationsArriving(DateTime pStartDate, DateTime pEndDate)
         {
             var arrivalListings = new List<ReservationArrivalModel>();
             try
             {
-                var sdhRrservation = new SdhReservation();
+                var sdhReservation = new SdhReservation();
                 var lParams = new List<DBParam>();
 
                 // Only the date part is used on both ends, and DateArrival <= @EndDate is
@@ -306,7 +306,7 @@ namespace BelraBex
                 // straight after the table name. NOLOCK reads may include uncommitted changes.
                 string lWhere = " WITH (NOLOCK) WHERE IsActive=@IsActive AND NoShow=@NoShow" + " AND (DateArrival >= @StartDate AND DateArrival <= @EndDate)";
 
-                var reservations = sdhRrservation.LoadReservations(lWhere, lParams);
+                var reservations = sdhReservation.LoadReservations(lWhere, lParams);
                 
                 if (!GarletorCache.ListIsNullOrEmpty(reservations))
                 {
@@ -431,7 +431,7 @@ namespace BelraBex
                     {
                         // A null web reservation number is matched as an empty string, since a
                         // null parameter value would not be sent.
-                        lComm.Parameters.AddWithValue("@WebResNumber", (object)pWebresNumber ?? string.Empty);
+                        lComm.Parameters.AddWithValue("@WebResNumber", pWebresNumber ?? string.Empty);
                         lConn.Open();
                         lReturn = (lComm.ExecuteNonQuery() > 0);
                     }
@@ -511,7 +511,7 @@ namespace BelraBex
         public static int IsGroupBooking(int pResID)
         {
             // Returns -1 when the group column is NULL or the reservation does not exist.
-            int pGroupResID = -1;
+            int lGroupResID = -1;
             string lSQLStr = string.Empty;
             SqlDataReader lReader;
             SqlConnection lConn = Utils.newConnection();
@@ -525,7 +525,7 @@ namespace BelraBex
                 lReader = lComm.ExecuteReader();
 
                 if (lReader.Read())
-                    pGroupResID = lReader.IsDBNull(0) ? -1 : lReader.GetInt32(0);
+                    lGroupResID = lReader.IsDBNull(0) ? -1 : lReader.GetInt32(0);
 
                 lReader.Close();
                 lComm.Connection.Close();
@@ -536,7 +536,7 @@ namespace BelraBex
                 throw new Exception("Could not load the guest details", lException);
             }
 
-            return pGroupResID;
+            return lGroupResID;
         }
 
         #endregion
@@ -598,7 +598,7 @@ namespace BelraBex
 
         public static int GetConferenceReservationID(int ConfResID)
         {
-            int ReservationID = -1;
+            int lReservationID = -1;
             SqlConnection lConn = Utils.newConnection();
             try
             {
@@ -610,7 +610,7 @@ namespace BelraBex
                 SqlDataReader lReader = comm.ExecuteReader();
                 // If more than one row matches, the last one read wins.
                 while (lReader.Read())
-                    ReservationID = Utils.SQLGetId(lReader, 0);
+                    lReservationID = Utils.SQLGetId(lReader, 0);
 
                 lReader.Close();
                 lConn.Close();
@@ -620,7 +620,7 @@ namespace BelraBex
                 lConn.Close();
                 throw new Exception("Could not get reservationID", E);
             }
-            return ReservationID;
+            return lReservationID;
         }
 
         /// <summary>
@@ -630,7 +630,7 @@ namespace BelraBex
         /// <returns>Conference ID</returns>
         public static int GetConferenceID(int pReservationID)
         {
-            int pConfID = -1;
+            int lConfID = -1;
             SqlConnection lConn = Utils.newConnection();
             try
             {
@@ -640,7 +640,7 @@ namespace BelraBex
                 SqlCommand comm = new SqlCommand(sql, lConn);
                 SqlDataReader lReader = comm.ExecuteReader();
                 while (lReader.Read())
-                    pConfID = Utils.SQLGetId(lReader, 0);
+                    lConfID = Utils.SQLGetId(lReader, 0);
 
                 lReader.Close();
                 lConn.Close();
@@ -650,12 +650,12 @@ namespace BelraBex
                 lConn.Close();
                 throw new Exception("Could not get reservationID", lException);
             }
-            return pConfID;
+            return lConfID;
         }
 
         public static int GetConferenceTypeID(int ConfResID)
         {
-            int pTypeID = -1;
+            int lTypeID = -1;
             SqlConnection lConn = Utils.newConnection();
             try
             {
@@ -666,7 +666,7 @@ namespace BelraBex
                 SqlCommand comm = new SqlCommand(sql, lConn);
                 SqlDataReader lReader = comm.ExecuteReader();
                 while (lReader.Read())
-                    pTypeID = Utils.SQLGetId(lReader, 0);
+                    lTypeID = Utils.SQLGetId(lReader, 0);
 
                 lReader.Close();
                 lConn.Close();                
@@ -676,12 +676,12 @@ namespace BelraBex
                 lConn.Close();
                 throw new Exception("Could not get Conference Type ID", E);
             }
-            return pTypeID;
+            return lTypeID;
         }
 
         public static int GetReservationStatusID(int pResID)
         {
-            int pStatusID = -1;
+            int lStatusID = -1;
             SqlConnection lConn = Utils.newConnection();
             try
             {
@@ -691,7 +691,7 @@ namespace BelraBex
                 SqlCommand comm = new SqlCommand(sql, lConn);
                 SqlDataReader lReader = comm.ExecuteReader();
                 while (lReader.Read())
-                    pStatusID = Utils.SQLGetId(lReader, 0);
+                    lStatusID = Utils.SQLGetId(lReader, 0);
 
                 lReader.Close();
                 lConn.Close();
@@ -701,7 +701,7 @@ namespace BelraBex
                 lConn.Close();
                 throw new Exception("Could not get Reservation Status ID", E);
             }
-            return pStatusID;
+            return lStatusID;
         }
 
         /// <summary>
@@ -711,7 +711,7 @@ namespace BelraBex
         /// <returns>Amount</returns>
         public static decimal CalcChargesOnConference(int confID)
         {
-            decimal Amount = 0;
+            decimal lAmount = 0;
 
             SqlConnection lConn = Utils.newConnection();
 
@@ -734,19 +734,19 @@ namespace BelraBex
 
                 // SUM over no rows returns NULL, which leaves the amount at 0.
                 if (val != DBNull.Value)
-                    Amount = (decimal)val;
+                    lAmount = (decimal)val;
             }
             catch (Exception E)
             {
                 lConn.Close();
                 throw new Exception("Could not calculate value", E);
             }
-            return Amount;
+            return lAmount;
         }
 
         public static string GetConferenceName(int pConfID)
         {
-            string pName = "";
+            string lName = "";
             SqlConnection lConn = Utils.newConnection();
 
             if (pConfID <= 0)
@@ -761,7 +761,7 @@ namespace BelraBex
                 SqlDataReader lReader = comm.ExecuteReader();
 
                 if (lReader.Read())
-                    pName = lReader.IsDBNull(0) ? "" : lReader.GetString(0);
+                    lName = lReader.IsDBNull(0) ? "" : lReader.GetString(0);
 
                 lReader.Close();
                 lConn.Close();
@@ -773,13 +773,13 @@ namespace BelraBex
                 throw new Exception("Could not get name", E);
             }
 
-            return pName;
+            return lName;
         }
 
         public static SdhReservation GetConfMasterAccom(int pConfID)
         {
-            SdhReservation pRes = null;
-            int pResID = -1;
+            SdhReservation lRes = null;
+            int lResID = -1;
             SqlConnection lConn = Utils.newConnection();
 
             try
@@ -793,25 +793,25 @@ namespace BelraBex
                 SqlCommand comm = new SqlCommand(sql, lConn);
                 SqlDataReader lReader = comm.ExecuteReader();
                 if (lReader.Read())
-                    pResID = Utils.SQLGetId(lReader, 0);
+                    lResID = Utils.SQLGetId(lReader, 0);
 
                 lReader.Close();
                 lConn.Close();
 
-                if (pResID > 0)
-                    pRes = new SdhReservation(pResID);
+                if (lResID > 0)
+                    lRes = new SdhReservation(lResID);
             }
             catch (Exception E)
             {
                 lConn.Close();
                 throw new Exception("Could not get Reservation", E);
             }
-            return pRes;
+            return lRes;
         }
 
         public static int GetRateNameID(int pReservationID)
         {
-            int pRateNameID = -1;
+            int lRateNameID = -1;
             SqlConnection lConn = Utils.newConnection();
 
             try
@@ -823,7 +823,7 @@ namespace BelraBex
                 SqlDataReader lReader = comm.ExecuteReader();
 
                 while (lReader.Read())
-                    pRateNameID = Utils.SQLGetId(lReader, 0);
+                    lRateNameID = Utils.SQLGetId(lReader, 0);
 
                 lReader.Close();
                 lConn.Close();
@@ -833,7 +833,7 @@ namespace BelraBex
                 lConn.Close();
                 throw new Exception("Could not get RateNameID", E);
             }
-            return pRateNameID;
+            return lRateNameID;
         }
 
         /// <summary>
@@ -904,7 +904,7 @@ namespace BelraBex
                 // A timeout of 0 lets the procedure run without limit, since the date range can
                 // cover a large history.
                 lComm.CommandTimeout = 0;
-                lComm.CommandType = System.Data.CommandType.StoredProcedure;
+                lComm.CommandType = CommandType.StoredProcedure;
                 SqlDataReader lReader = lComm.ExecuteReader();
                 while (lReader.Read())
                 {
@@ -960,7 +960,7 @@ namespace BelraBex
             {
                 Utils.WriteLog(E, Utils.LogType.FatalInternalError);
                 lConn.Close();
-                throw new Exception("Could not create invoices", E); ;
+                throw new Exception("Could not create invoices", E);
             }
 
             // Always true; any failure is thrown rather than reported through the return value.
