@@ -452,48 +452,46 @@ namespace BelraBex
 
                             using (var dr = cmd.ExecuteReader())
                             {
-                                // The guest rows are read whether or not any account row came back.
-                                {
-                                    Structs.DebtorsBasedOnTransactionsItem Record;
+                                Structs.DebtorsBasedOnTransactionsItem Record;
 
+                                while (dr.Read())
+                                {
+                                    Record = new Structs.DebtorsBasedOnTransactionsItem();
+                                    // -1 marks the fields that do not apply to this kind of
+                                    // row. Here an account row carries no reservation or
+                                    // contact.
+                                    Record.ReservationID = -1;
+                                    Record.ContactID = -1;
+                                    // Columns 0 and 1 are AccountID and AccName, and the four
+                                    // totals follow in strColumns order.
+                                    Record.AccountID = SBase.Utils.SQLGetId(dr, 0);
+                                    Record.Name = SBase.Utils.SQLGetString(dr, 1);
+                                    Record.Charges = SBase.Utils.SQLGetDecimal(dr, 2);
+                                    Record.Expenses = SBase.Utils.SQLGetDecimal(dr, 3);
+                                    Record.Refunds = SBase.Utils.SQLGetDecimal(dr, 4);
+                                    Record.Payments = SBase.Utils.SQLGetDecimal(dr, 5);
+                                    Records.Add(Record);
+                                }
+
+                                // The guest rows are read whether or not any account row came back.
+                                if (dr.NextResult())
+                                {
                                     while (dr.Read())
                                     {
                                         Record = new Structs.DebtorsBasedOnTransactionsItem();
-                                        // -1 marks the fields that do not apply to this kind of
-                                        // row. Here an account row carries no reservation or
-                                        // contact.
-                                        Record.ReservationID = -1;
-                                        Record.ContactID = -1;
-                                        // Columns 0 and 1 are AccountID and AccName, and the four
-                                        // totals follow in strColumns order.
-                                        Record.AccountID = SBase.Utils.SQLGetId(dr, 0);
-                                        Record.Name = SBase.Utils.SQLGetString(dr, 1);
-                                        Record.Charges = SBase.Utils.SQLGetDecimal(dr, 2);
-                                        Record.Expenses = SBase.Utils.SQLGetDecimal(dr, 3);
-                                        Record.Refunds = SBase.Utils.SQLGetDecimal(dr, 4);
-                                        Record.Payments = SBase.Utils.SQLGetDecimal(dr, 5);
+                                        // Guest rows are keyed by reservation and contact, so
+                                        // the same contact appears once per reservation. Their
+                                        // totals start at offset 3 because there is one more
+                                        // key column.
+                                        Record.AccountID = -1;
+                                        Record.ReservationID = SBase.Utils.SQLGetId(dr, 0);
+                                        Record.ContactID = SBase.Utils.SQLGetId(dr, 1);
+                                        Record.Name = SBase.Utils.SQLGetString(dr, 2);
+                                        Record.Charges = SBase.Utils.SQLGetDecimal(dr, 3);
+                                        Record.Expenses = SBase.Utils.SQLGetDecimal(dr, 4);
+                                        Record.Refunds = SBase.Utils.SQLGetDecimal(dr, 5);
+                                        Record.Payments = SBase.Utils.SQLGetDecimal(dr, 6);
                                         Records.Add(Record);
-                                    }
-
-                                    if (dr.NextResult())
-                                    {
-                                        while (dr.Read())
-                                        {
-                                            Record = new Structs.DebtorsBasedOnTransactionsItem();
-                                            // Guest rows are keyed by reservation and contact, so
-                                            // the same contact appears once per reservation. Their
-                                            // totals start at offset 3 because there is one more
-                                            // key column.
-                                            Record.AccountID = -1;
-                                            Record.ReservationID = SBase.Utils.SQLGetId(dr, 0);
-                                            Record.ContactID = SBase.Utils.SQLGetId(dr, 1);
-                                            Record.Name = SBase.Utils.SQLGetString(dr, 2);
-                                            Record.Charges = SBase.Utils.SQLGetDecimal(dr, 3);
-                                            Record.Expenses = SBase.Utils.SQLGetDecimal(dr, 4);
-                                            Record.Refunds = SBase.Utils.SQLGetDecimal(dr, 5);
-                                            Record.Payments = SBase.Utils.SQLGetDecimal(dr, 6);
-                                            Records.Add(Record);
-                                        }
                                     }
                                 }
                             }
