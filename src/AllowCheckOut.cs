@@ -49,7 +49,7 @@ namespace BelraBex
             List<BillingAccountDetails> accsToDo = new List<BillingAccountDetails>();
 
             string msgStr = "";
-            string retStr = "";
+            string haveBalNotInvStr = "";
             string haveBalStr = "";
             string notInvStr = "";
             int lastResID = -1;
@@ -149,13 +149,13 @@ namespace BelraBex
                         {
                             if (accDetails.IsContact)
                             {
-                                retStr += GarletorContact.GetNameSurname(accDetails.ID);
+                                haveBalNotInvStr += GarletorContact.GetNameSurname(accDetails.ID);
                             }
                             else
                             {
-                                retStr += GarletorAccount.GetName(accDetails.ID);
+                                haveBalNotInvStr += GarletorAccount.GetName(accDetails.ID);
                             }
-                            retStr += "\n";
+                            haveBalNotInvStr += "\n";
                         }
                         else if (!GarletorCache.IsZero(accDetails.Balance) && accDetails.IsAllInvoiced && !venueInfo.AllowCheckOutWithBalance)
                         {
@@ -187,15 +187,12 @@ namespace BelraBex
 
                         }
                     }
-                    if (!string.IsNullOrEmpty(retStr) || !string.IsNullOrEmpty(haveBalStr) || !string.IsNullOrEmpty(notInvStr))
+                    if (!string.IsNullOrEmpty(haveBalNotInvStr) || !string.IsNullOrEmpty(haveBalStr) || !string.IsNullOrEmpty(notInvStr))
                     {
-                        if (!string.IsNullOrEmpty(retStr))
+                        if (!string.IsNullOrEmpty(haveBalNotInvStr))
                         {
                             msgStr = "The following accounts have an amount outstanding and there are transactions that are not on an invoice for:\n";
-                        }
-                        if (!string.IsNullOrEmpty(retStr))
-                        {
-                            msgStr += retStr + "\n";
+                            msgStr += haveBalNotInvStr + "\n";
                         }
                         if (!string.IsNullOrEmpty(haveBalStr))
                         {

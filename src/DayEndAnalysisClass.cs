@@ -83,7 +83,7 @@ namespace BelraBex
                                         strClosedStock = pSpecialText;
                                     }
                                     DateTime createdDate = SBase.Utils.SQLGetDateTime(myreader, 9);
-                                    DateTime createdDateExported = SBase.Utils.SQLGetDateTime(myreader, 16);
+                                    DateTime exportedDate = SBase.Utils.SQLGetDateTime(myreader, 16);
 
                                     e.ID = dayEndId.ToString();
                                     e.DateClosed = SBase.Utils.SQLGetDateTime(myreader, 1).ToString();
@@ -97,7 +97,7 @@ namespace BelraBex
                                     // Dates still at the SQL minimum are treated as unset and
                                     // shown as empty.
                                     e.dateCreated = (createdDate != SqlDateTime.MinValue) ? createdDate.ToString() : "";
-                                    e.dateExported = (createdDateExported != SqlDateTime.MinValue) ? createdDateExported.ToString() : "";
+                                    e.dateExported = (exportedDate != SqlDateTime.MinValue) ? exportedDate.ToString() : "";
                                     e.StockClosed = strClosedStock;
                                     e.TBOpeningBalance = formatStringForDayEnd(SBase.Utils.SQLGetDecimal(myreader, 11));
                                     e.Revenue = formatStringForDayEnd(SBase.Utils.SQLGetDecimal(myreader, 12));

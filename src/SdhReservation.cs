@@ -98,7 +98,7 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Get the name of the person resonsible for payment
+        /// Get the name of the person responsible for payment
         /// </summary>
         /// <param name="pResID">Reservation ID</param>
         /// <returns>Person name</returns>
@@ -171,11 +171,11 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Set all reservations in a conference to a different payment resonsible
+        /// Set all reservations in a conference to a different payment responsible
         /// </summary>
         /// <param name="pConfID">Conference ID</param>
-        /// <param name="pPayRespAccountID">The persion resonsible for payment's Account ID</param>
-        /// <param name="pPayRespContactID">The persion resonsible for payment's Contact ID</param>
+        /// <param name="pPayRespAccountID">The person responsible for payment's Account ID</param>
+        /// <param name="pPayRespContactID">The person responsible for payment's Contact ID</param>
         /// <param name="pBookContactID">Booking contact ID</param>
         public static void SetAllPayRespID(int pConfID, int pPayRespAccountID, int pPayRespContactID, int pBookContactID)
         {
